@@ -1,0 +1,67 @@
+using Microsoft.Data.Sqlite;
+using ObdeNix.ALPR.Repository.Base;
+using ObdeNix.ALPR.Repository.Models;
+using System;
+using System.Globalization;
+using System.IO;
+
+namespace ObdeNix.ALPR.Repository.Repositories
+{
+    /// <summary>
+    /// The visits that the recognition engine writes, in the SQLite file alpr.db beside the
+    /// program. Times are stored as "yyyy-MM-dd HH:mm:ss" text, and an empty time is a side of
+    /// the visit that has not happened yet.
+    /// </summary>
+    public class VisitCustomerRepository
+    {
+        private const string TimeFormat = "yyyy-MM-dd HH:mm:ss";
+        private static readonly string ConnectionString = "Data Source=" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "alpr.db");
+
+        /// <summary>
+        /// The visits whose entry or exit falls between FromTime and ToTime, newest first, page
+        /// pageIndex (from 0) of pageSize rows.
+        /// </summary>
+        public PaginationData<VisitCustomerModel> Search(SearchVisitCustHistoryParams searchParams, int pageIndex, int pageSize)
+        {
+            PaginationData<VisitCustomerModel> result = new PaginationData<VisitCustomerModel>();
+            using (SqliteConnection connection = new SqliteConnection(ConnectionString))
+            {
+                connection.Open();
+                SqliteCommand createCommand = connection.CreateCommand();
+                createCommand.CommandText = "CREATE TABLE IF NOT EXISTS Visits (Id INTEGER PRIMARY KEY, LicensePlate TEXT, NotFoundPlate INTEGER NOT NULL DEFAULT 0, " +
+                    "InTime TEXT, InCameraName TEXT, OutTime TEXT, OutCameraName TEXT, CustomerName TEXT)";
+                createCommand.ExecuteNonQuery();
+
+                SqliteCommand command = connection.CreateCommand();
+                command.CommandText = "SELECT LicensePlate, NotFoundPlate, InTime, InCameraName, OutTime, OutCameraName, CustomerName FROM Visits " +
+                    "WHERE InTime BETWEEN @fromTime AND @toTime OR OutTime BETWEEN @fromTime AND @toTime " +
+                    "ORDER BY COALESCE(OutTime, InTime) DESC LIMIT @pageSize OFFSET @offset";
+                command.Parameters.AddWithValue("@fromTime", searchParams.FromTime.ToString(TimeFormat, CultureInfo.InvariantCulture));
+                command.Parameters.AddWithValue("@toTime", searchParams.ToTime.ToString(TimeFormat, CultureInfo.InvariantCulture));
+                command.Parameters.AddWithValue("@pageSize", pageSize);
+                command.Parameters.AddWithValue("@offset", pageIndex * pageSize);
+
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        result.Items.Add(new VisitCustomerModel
+                        {
+                            LicensePlate = reader["LicensePlate"] as string,
+                            NotFoundPlate = reader.GetBoolean(1),
+                            HasIn = !reader.IsDBNull(2),
+                            InTime = reader.IsDBNull(2) ? DateTime.MinValue : reader.GetDateTime(2),
+                            InCameraName = reader["InCameraName"] as string,
+                            HasOut = !reader.IsDBNull(4),
+                            OutTime = reader.IsDBNull(4) ? DateTime.MinValue : reader.GetDateTime(4),
+                            OutCameraName = reader["OutCameraName"] as string,
+                            CustomerName = reader["CustomerName"] as string
+                        });
+                    }
+                }
+            }
+
+            return result;
+        }
+    }
+}
