@@ -32,6 +32,7 @@ namespace ObdeNix.ALPR.WebServer
         {
             FQHttpServer server = new FQHttpServer(prefix);
             server.Map("/dashboard", WebLogController.Instance.Dashboard);
+            server.Map("/stream-log", WebLogController.Instance.StreamLog);
             server.Map("/log", WebLogController.Instance.Log);
             server.Map("/statistical", WebLogController.Instance.Statistical);
             return server;

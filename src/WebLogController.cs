@@ -98,6 +98,27 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
             return Html(Layout("Log", body.ToString(), "/log"));
         }
 
+        public FQHttpResponse StreamLog(HttpListenerContext context)
+        {
+            if (context.Request.HttpMethod != "GET")
+            {
+                return FQHttpResponse.MethodNotAllowed();
+            }
+
+            // Always today's file, the one that Log shows by default. The page reloads itself
+            // every 2 seconds and scrolls to the end, so it follows the file as it grows.
+            string filePath = GetLogFilePath(DateTime.Now.Date);
+            StringBuilder body = new StringBuilder();
+            body.Append("<h1>Stream log</h1>");
+            body.Append("<div class=\"muted\">" + H(filePath) + "</div>");
+            body.Append(File.Exists(filePath)
+                ? "<pre class=\"log-box\">" + H(File.ReadAllText(filePath, Encoding.UTF8)) + "</pre>"
+                : "<p>Khong tim thay file log.</p>");
+            body.Append("<script>window.scrollTo(0, document.body.scrollHeight); setTimeout(function () { location.reload(); }, 2000);</script>");
+
+            return Html(Layout("Stream log", body.ToString(), "/stream-log"));
+        }
+
         public FQHttpResponse Statistical(HttpListenerContext context)
         {
             if (context.Request.HttpMethod != "GET")

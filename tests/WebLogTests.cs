@@ -117,6 +117,15 @@ namespace ObdeNix.ALPR.WebServer.Tests
         }
 
         [Fact]
+        public void StreamLogShowsTodaysFile()
+        {
+            string filePath = WriteLog(DateTime.Now.Date, "Start session id 9");
+            string html = Get("/stream-log");
+            Assert.Contains("<div class=\"muted\">" + filePath + "</div><pre class=\"log-box\">Start session id 9</pre>", html);
+            Assert.Contains("class=\"active\" href=\"/stream-log\"", html);
+        }
+
+        [Fact]
         public void StatisticalReportsSentSessions()
         {
             WriteLog(new DateTime(2026, 1, 3),
