@@ -71,7 +71,7 @@ namespace ObdeNix.ALPR.WebServer.Tests
         [Fact]
         public void DashboardCountsTodaysEntriesAndExits()
         {
-            // The first request creates the table of a new install, which shows an empty day.
+            // The first request creates the Visits table when it is missing.
             Get("/dashboard");
             DateTime today = DateTime.Now.Date;
             string format = "yyyy-MM-dd HH:mm:ss";
