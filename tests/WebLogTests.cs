@@ -71,8 +71,9 @@ namespace ObdeNix.ALPR.WebServer.Tests
         [Fact]
         public void DashboardCountsTodaysEntriesAndExits()
         {
-            // The first request creates the Visits table when it is missing.
-            Get("/dashboard");
+            // The first request creates the Visits table when it is missing. A row that an earlier
+            // run left may fail it, and the DELETE below clears such rows.
+            Send(HttpMethod.Get, "/dashboard");
             DateTime today = DateTime.Now.Date;
             string format = "yyyy-MM-dd HH:mm:ss";
             using (SqliteConnection connection = new SqliteConnection("Data Source=" + Path.Combine(AppContext.BaseDirectory, "alpr.db")))
@@ -84,16 +85,20 @@ namespace ObdeNix.ALPR.WebServer.Tests
                     "('30A11111', 0, @todayIn, 'Cam in', @todayOut, 'Cam out', 'Nguyen Van A'), " +
                     "('30A22222', 0, @yesterday, 'Cam in', @todayOut, 'Cam out', NULL), " +
                     "('UNREAD', 1, @todayIn, 'Cam in', NULL, NULL, NULL), " +
+                    "('51F44444', 0, @todayLater, 'Cam in', '', NULL, NULL), " +
                     "('29B33333', 0, @earlier, 'Cam in', @earlier, 'Cam out', NULL)";
                 command.Parameters.AddWithValue("@todayIn", today.AddHours(8).ToString(format));
                 command.Parameters.AddWithValue("@todayOut", today.AddHours(9).ToString(format));
+                command.Parameters.AddWithValue("@todayLater", today.AddHours(10).ToString(format));
                 command.Parameters.AddWithValue("@yesterday", today.AddHours(-2).ToString(format));
                 command.Parameters.AddWithValue("@earlier", today.AddDays(-2).ToString(format));
                 command.ExecuteNonQuery();
             }
 
             string html = Get("/dashboard");
-            Assert.Contains(Cards(2, 2, 3), html);
+            Assert.Contains(Cards(3, 2, 4), html);
+            // A vehicle still inside has an empty exit time and sorts by its entry, newest first.
+            Assert.StartsWith("<tbody><tr><td>51F44444</td><td>" + today.AddHours(10).ToString(format) + "</td><td>Cam in</td><td>---</td>", html.Substring(html.IndexOf("<tbody>")));
             Assert.Contains("<td>30A11111</td><td>" + today.AddHours(8).ToString(format) + "</td><td>Cam in</td><td>" + today.AddHours(9).ToString(format) + "</td><td>Cam out</td><td>Nguyen Van A</td>", html);
             Assert.Contains("<td>30A22222</td><td>" + today.AddHours(-2).ToString(format) + "</td>", html);
             Assert.Contains("<td>---</td><td>" + today.AddHours(8).ToString(format) + "</td><td>Cam in</td><td>---</td><td>---</td><td>---</td>", html);
@@ -101,6 +106,17 @@ namespace ObdeNix.ALPR.WebServer.Tests
             Assert.DoesNotContain("29B33333", html);
 
             Assert.Equal(HttpStatusCode.MethodNotAllowed, Send(HttpMethod.Post, "/dashboard").StatusCode);
+
+            // A stored time that does not parse fails the search, and the request is answered 500.
+            using (SqliteConnection connection = new SqliteConnection("Data Source=" + Path.Combine(AppContext.BaseDirectory, "alpr.db")))
+            {
+                connection.Open();
+                SqliteCommand command = connection.CreateCommand();
+                command.CommandText = "INSERT INTO Visits (LicensePlate, InTime, OutTime) VALUES ('30A55555', @todayIn, 'not a time')";
+                command.Parameters.AddWithValue("@todayIn", today.AddHours(8).ToString(format));
+                command.ExecuteNonQuery();
+            }
+            Assert.Equal(HttpStatusCode.InternalServerError, Send(HttpMethod.Get, "/dashboard").StatusCode);
         }
 
         [Fact]

@@ -9,7 +9,7 @@ namespace ObdeNix.WebServer.Core
 {
     /// <summary>
     /// Listens on one URL prefix and hands each request to the handler mapped to its path. A path
-    /// that no route maps gets 404.
+    /// that no route maps gets 404, and a handler that throws gets 500.
     /// </summary>
     public class FQHttpServer
     {
@@ -59,9 +59,17 @@ namespace ObdeNix.WebServer.Core
         private void Handle(HttpListenerContext context)
         {
             Func<HttpListenerContext, FQHttpResponse> handler;
-            FQHttpResponse response = _routes.TryGetValue(context.Request.Url.AbsolutePath, out handler)
-                ? handler(context)
-                : new FQHttpResponse(HttpStatusCode.NotFound, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Not Found"));
+            FQHttpResponse response;
+            try
+            {
+                response = _routes.TryGetValue(context.Request.Url.AbsolutePath, out handler)
+                    ? handler(context)
+                    : new FQHttpResponse(HttpStatusCode.NotFound, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Not Found"));
+            }
+            catch (Exception)
+            {
+                response = new FQHttpResponse(HttpStatusCode.InternalServerError, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("Internal Server Error"));
+            }
 
             context.Response.StatusCode = (int)response.StatusCode;
             context.Response.ContentType = response.ContentType;

@@ -35,7 +35,7 @@ namespace ObdeNix.ALPR.Repository.Repositories
                 SqliteCommand command = connection.CreateCommand();
                 command.CommandText = "SELECT LicensePlate, NotFoundPlate, InTime, InCameraName, OutTime, OutCameraName, CustomerName FROM Visits " +
                     "WHERE InTime BETWEEN @fromTime AND @toTime OR OutTime BETWEEN @fromTime AND @toTime " +
-                    "ORDER BY COALESCE(OutTime, InTime) DESC LIMIT @pageSize OFFSET @offset";
+                    "ORDER BY COALESCE(NULLIF(OutTime, ''), InTime) DESC LIMIT @pageSize OFFSET @offset";
                 command.Parameters.AddWithValue("@fromTime", searchParams.FromTime.ToString(TimeFormat, CultureInfo.InvariantCulture));
                 command.Parameters.AddWithValue("@toTime", searchParams.ToTime.ToString(TimeFormat, CultureInfo.InvariantCulture));
                 command.Parameters.AddWithValue("@pageSize", pageSize);
@@ -45,15 +45,17 @@ namespace ObdeNix.ALPR.Repository.Repositories
                 {
                     while (reader.Read())
                     {
+                        bool hasIn = !string.IsNullOrEmpty(reader["InTime"] as string);
+                        bool hasOut = !string.IsNullOrEmpty(reader["OutTime"] as string);
                         result.Items.Add(new VisitCustomerModel
                         {
                             LicensePlate = reader["LicensePlate"] as string,
                             NotFoundPlate = reader.GetBoolean(1),
-                            HasIn = !reader.IsDBNull(2),
-                            InTime = reader.IsDBNull(2) ? DateTime.MinValue : reader.GetDateTime(2),
+                            HasIn = hasIn,
+                            InTime = hasIn ? reader.GetDateTime(2) : DateTime.MinValue,
                             InCameraName = reader["InCameraName"] as string,
-                            HasOut = !reader.IsDBNull(4),
-                            OutTime = reader.IsDBNull(4) ? DateTime.MinValue : reader.GetDateTime(4),
+                            HasOut = hasOut,
+                            OutTime = hasOut ? reader.GetDateTime(4) : DateTime.MinValue,
                             OutCameraName = reader["OutCameraName"] as string,
                             CustomerName = reader["CustomerName"] as string
                         });
