@@ -683,9 +683,9 @@ namespace ObdeNix.ALPR.WebServer.Controlllers
                     // replaces the log timestamp. The spoken time is that start plus the download
                     // milliseconds, for example 10:00:05 + 350 ms = 10:00:05.350.
                     DateTime downloadStartTime = entry.Time;
-                    DateTime exactSpeakTime;
-                    if (DateTime.TryParseExact(speakMatch.Groups["start"].Value, "yyyy/MM/dd H:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out exactSpeakTime))
-                        downloadStartTime = exactSpeakTime;
+                    DateTime messageStartTime;
+                    if (DateTime.TryParseExact(speakMatch.Groups["start"].Value, "yyyy/MM/dd H:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out messageStartTime))
+                        downloadStartTime = messageStartTime;
 
                     DateTime audioPlayTime = downloadStartTime;
                     int downloadMilliseconds;
